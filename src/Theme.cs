@@ -93,6 +93,15 @@ namespace Podgotvitelyat
     }
   }
 
+  /// <summary>
+  /// A masked text box. The text is read and set through Secret, so callers name what they hold.
+  /// </summary>
+  internal sealed class SecretBox : TextBox
+  {
+    public SecretBox() { UseSystemPasswordChar = true; }
+    public string Secret { get { return Text; } set { Text = value ?? ""; } }
+  }
+
   internal sealed class HeaderBar : Panel
   {
     private readonly Label _title = new Label

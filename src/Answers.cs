@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace Podgotvitelyat
+{
+    /// <summary>Отговорите на въпросите; тайните не излизат от машината.</summary>
+    internal sealed class Answers
+    {
+        public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        public readonly HashSet<string> Secret = new HashSet<string>();
+
+        public object Get(string id)
+        {
+            object v;
+            return Values.TryGetValue(id, out v) ? v : null;
+        }
+
+        /// <summary>Null when absent; bools "true"/"false"; lists joined with ",".</summary>
+        public string Str(string id)
+        {
+            object v = Get(id);
+            if (v == null) return null;
+            if (v is bool) return (bool)v ? "true" : "false";
+            if (v is IEnumerable<string> && !(v is string)) return string.Join(",", (IEnumerable<string>)v);
+            if (v is object[]) return string.Join(",", ((object[])v).Select(Convert.ToString));
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Каквото отива до сървъра: всичко без тайните.</summary>
+        public Dictionary<string, object> Public()
+        {
+            return Values.Where(kv => !Secret.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
+        }
+    }
+}
