@@ -626,7 +626,7 @@ namespace Podgotvitelyat
             // Step headers such as "[3/12]" are bold and accent-coloured. A ']' before position 8
             // separates them from longer bracketed lines like "[проба] ...", which get the muted
             // colour below.
-            if (t.StartsWith("[") && t.Contains("/") && t.IndexOf(']') > 0 && t.IndexOf(']') < 8) { c = Theme.Accent; f = MonoBold; }
+            if (t.StartsWith("[") && !t.StartsWith("[проба]") && t.Contains("/") && t.IndexOf(']') > 0 && t.IndexOf(']') < 8) { c = Theme.Accent; f = MonoBold; }
             else if (t.StartsWith("✓") || t.StartsWith("ГОТОВО.")) c = Theme.Ok;
             else if (t.StartsWith("✗") || t.StartsWith("ГОТОВО С ГРЕШКИ") || t.StartsWith("СПРЯНО")) c = Theme.Bad;
             else if (t.StartsWith("[проба]")) c = Theme.Muted;
