@@ -31,6 +31,17 @@ namespace Podgotvitelyat
                     return 2;
                 }
             }
+            if (args.Length > 2 && args[0] == "--attach")
+            {
+                AttachConsole(-1);
+                Console.OutputEncoding = System.Text.Encoding.UTF8;
+                try { return SqlAttach.ConsoleAttach(args[1], args[2]); }
+                catch (Exception e)
+                {
+                    Console.WriteLine("ГРЕШКА: " + e.Message);
+                    return 2;
+                }
+            }
             // The wait test needs both a program and its arguments, so it requires at least three
             // arguments.
             if (args.Length > 2 && args[0] == "--wait-test")
