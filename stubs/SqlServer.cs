@@ -226,16 +226,17 @@ static class SqlServer
 
     static void Send(NetworkStream ns, byte[] data)
     {
-        const int size = 4096 - 8;
+        // по пакети от 4096 байта, последният с EOM
         byte id = 1;
-        for (int at = 0; at < data.Length || at == 0; at += size)
+        int at = 0;
+        do
         {
-            int n = Math.Min(size, data.Length - at);
-            var h = new byte[] { 0x04, (byte)(at + n >= data.Length ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 51, id++, 0 };
+            int n = Math.Min(4096 - 8, data.Length - at);
+            var h = new byte[] { 0x04, (byte)(at + n == data.Length ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 51, id++, 0 };
             ns.Write(h, 0, 8);
             ns.Write(data, at, n);
-            if (data.Length == 0) break;
-        }
+            at += n;
+        } while (at < data.Length);
     }
 
     static void Prelogin(BinaryWriter w)

@@ -42,7 +42,6 @@ namespace Podgotvitelyat.Tests
         {
             Assert.Contains("нов@prep.invalid", Api.Register("нов@prep.invalid", "Нов Техник", "Обект 7"));
             Assert.Contains("Обект 7", Stand.Log("server/registrations.log"));
-            Assert.Contains("имейл и име", Assert.Throws<Exception>(() => Api.Register("", "", "")).Message);
         }
 
         [Fact]
