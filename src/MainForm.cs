@@ -623,9 +623,9 @@ namespace Podgotvitelyat
             Color c = Theme.Text;
             Font f = Theme.Mono;
             var t = s.TrimStart();
-            // Step headers such as "[3/12]" are bold and accent-coloured. A ']' before position 8
-            // separates them from longer bracketed lines like "[проба] ...", which get the muted
-            // colour below.
+            // Step headers such as "[3/12]" are bold and accent-coloured. Their ']' comes before
+            // position 8, as does that of "[проба] ...", so those lines are named apart and get the
+            // muted colour below.
             if (t.StartsWith("[") && !t.StartsWith("[проба]") && t.Contains("/") && t.IndexOf(']') > 0 && t.IndexOf(']') < 8) { c = Theme.Accent; f = MonoBold; }
             else if (t.StartsWith("✓") || t.StartsWith("ГОТОВО.")) c = Theme.Ok;
             else if (t.StartsWith("✗") || t.StartsWith("ГОТОВО С ГРЕШКИ") || t.StartsWith("СПРЯНО")) c = Theme.Bad;
