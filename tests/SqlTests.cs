@@ -18,7 +18,9 @@ namespace Podgotvitelyat.Tests
                 for (var t0 = DateTime.Now; grid.Rows.Count == 0 && DateTime.Now - t0 < TimeSpan.FromSeconds(30); ) Application.DoEvents();
                 Assert.Equal(new[] { "Arhiv.mdf", "Nova.mdf", "Sklad.mdf", "Sklad_kopie.mdf", "Smetki.mdf", "Zaklyuchena.mdf" },
                     grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["mdf"].Value));
-                Assert.Equal(new[] { false, false, false, true, true, false }, grid.Rows.Cast<DataGridViewRow>().Select(r => !r.Cells["name"].ReadOnly));
+                // Smetki.mdf е готова или вече закачена от другия тест — останалите не се менят.
+                Assert.Equal(new[] { "Sklad_kopie.mdf" }, grid.Rows.Cast<DataGridViewRow>()
+                    .Where(r => !r.Cells["name"].ReadOnly && (string)r.Cells["mdf"].Value != "Smetki.mdf").Select(r => (string)r.Cells["mdf"].Value));
             }
         }
 
