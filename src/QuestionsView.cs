@@ -18,7 +18,7 @@ namespace Podgotvitelyat
         readonly List<Field> _fields = new List<Field>();
         readonly HashSet<string> _hidden = new HashSet<string>();
 
-        sealed class Field { public Dictionary<string, object> Q; public Control Row, Input; }
+        sealed class Field { public Dictionary<string, object> Q; public List<Dictionary<string, object>> Options; public Control Row, Input; }
 
         public QuestionsView(Recipe recipe, Dictionary<string, object> profile)
         {
@@ -72,16 +72,17 @@ namespace Podgotvitelyat
                 if (input is ComboBox) ((ComboBox)input).SelectedIndexChanged += changed;
                 // ItemCheck идва преди отметката да се смени — условията се смятат след нея.
                 if (input is CheckedListBox) ((CheckedListBox)input).ItemCheck += delegate { if (IsHandleCreated) BeginInvoke((Action)delegate { Collect(); }); };
-                _fields.Add(new Field { Q = q, Row = row, Input = input });
+                _fields.Add(new Field { Q = q, Options = options, Row = row, Input = input });
                 card.Controls.Add(row);
             }
             Controls.Add(card);
             Collect();
         }
 
-        static object Value(Dictionary<string, object> q, Control input)
+        static object Value(Field f)
         {
-            var options = q.A("options").Select(J.D).ToList();
+            Control input = f.Input;
+            var options = f.Options;
             if (input is CheckBox) return ((CheckBox)input).Checked;
             if (input is ComboBox) { int i = ((ComboBox)input).SelectedIndex; return i < 0 ? null : options[i].S_("value"); }
             if (input is CheckedListBox) return ((CheckedListBox)input).CheckedIndices.Cast<int>().Select(i => options[i].S_("value")).ToList();
@@ -104,12 +105,12 @@ namespace Podgotvitelyat
                 bool on = Logic.When(f.Q.D("when"), a);
                 f.Row.Visible = on;
                 if (!on) { _hidden.Add(id); continue; }
-                object v = Value(f.Q, f.Input);
+                object v = Value(f);
                 if (v != null) a.Values[id] = v;
                 if (f.Q.B("local_only") || f.Q.S_("type") == "password") a.Secret.Add(id);
             }
             foreach (var f in _fields.Where(f => !_hidden.Contains(f.Q.S_("id")) && f.Input is ComboBox && ((ComboBox)f.Input).SelectedIndex >= 0))
-                foreach (var kv in J.D(f.Q.A("options")[((ComboBox)f.Input).SelectedIndex]).D("sets"))
+                foreach (var kv in f.Options[((ComboBox)f.Input).SelectedIndex].D("sets"))
                     if (!a.Values.ContainsKey(kv.Key)) a.Values[kv.Key] = Plain(kv.Value);
             var ids = new HashSet<string>(_recipe.Questions.Select(q => q.S_("id")));
             foreach (var kv in _profile.D("answers").Where(kv => !ids.Contains(kv.Key)))
