@@ -28,6 +28,19 @@ namespace Podgotvitelyat
             return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>Паролите и локалните въпроси не излизат от машината.</summary>
+        public static bool IsSecret(Dictionary<string, object> question)
+        {
+            return question.B("local_only") || question.S_("type") == "password";
+        }
+
+        /// <summary>A JSON array becomes List&lt;string&gt;, the form the planner reads; the rest stays.</summary>
+        public static object Plain(object v)
+        {
+            var arr = v as object[];
+            return arr != null ? arr.Select(Convert.ToString).ToList() : v;
+        }
+
         /// <summary>Каквото отива до сървъра: всичко без тайните.</summary>
         public Dictionary<string, object> Public()
         {

@@ -107,21 +107,15 @@ namespace Podgotvitelyat
                 if (!on) { _hidden.Add(id); continue; }
                 object v = Value(f);
                 if (v != null) a.Values[id] = v;
-                if (f.Q.B("local_only") || f.Q.S_("type") == "password") a.Secret.Add(id);
+                if (Answers.IsSecret(f.Q)) a.Secret.Add(id);
             }
             foreach (var f in _fields.Where(f => !_hidden.Contains(f.Q.S_("id")) && f.Input is ComboBox && ((ComboBox)f.Input).SelectedIndex >= 0))
                 foreach (var kv in f.Options[((ComboBox)f.Input).SelectedIndex].D("sets"))
-                    if (!a.Values.ContainsKey(kv.Key)) a.Values[kv.Key] = Plain(kv.Value);
+                    if (!a.Values.ContainsKey(kv.Key)) a.Values[kv.Key] = Answers.Plain(kv.Value);
             var ids = new HashSet<string>(_recipe.Questions.Select(q => q.S_("id")));
             foreach (var kv in _profile.D("answers").Where(kv => !ids.Contains(kv.Key)))
-                a.Values[kv.Key] = Plain(kv.Value);
+                a.Values[kv.Key] = Answers.Plain(kv.Value);
             return a;
-        }
-
-        static object Plain(object v)
-        {
-            var arr = v as object[];
-            return arr != null ? arr.Select(Convert.ToString).ToList() : v;
         }
 
         /// <summary>

@@ -52,10 +52,8 @@ namespace Podgotvitelyat
             var a = new Answers();
             foreach (var kv in _answers)
             {
-                var arr = kv.Value as object[];
                 var obj = kv.Value as Dictionary<string, object>;
-                a.Values[kv.Key] = arr != null ? arr.Select(Convert.ToString).ToList()
-                    : obj != null ? (object)obj.ToDictionary(x => x.Key, x => Convert.ToString(x.Value)) : kv.Value;
+                a.Values[kv.Key] = obj != null ? obj.ToDictionary(x => x.Key, x => Convert.ToString(x.Value)) : Answers.Plain(kv.Value);
             }
             foreach (var kv in _secrets)
             {
@@ -63,7 +61,7 @@ namespace Podgotvitelyat
                 a.Secret.Add(kv.Key);
             }
             foreach (var q in questions)
-                if (q.B("local_only") || q.S_("type") == "password") a.Secret.Add(q.S_("id"));
+                if (Answers.IsSecret(q)) a.Secret.Add(q.S_("id"));
             return a;
         }
 
