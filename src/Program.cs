@@ -177,9 +177,9 @@ namespace Podgotvitelyat
         {
             AttachConsole(-1);   // иначе обвиващият .cmd не вижда нищо от това
             Console.OutputEncoding = System.Text.Encoding.UTF8;
+            Api api = new Api();
             try
             {
-                Api api = new Api();
                 // The password comes from an environment variable so it does not appear on the
                 // command line; the email is the second argument.
                 api.Login(args[1], Environment.GetEnvironmentVariable("PREP_TEST_PW"));
@@ -255,7 +255,6 @@ namespace Podgotvitelyat
                     try { Actions.Run(ctx, s); }
                     catch (Exception e) { errors++; Console.WriteLine("  ✗ " + e.Message); }
                 }
-                api.Logout();
                 Console.WriteLine(errors == 0 ? "ПРОБАТА МИНА" : "ГРЕШКИ: " + errors);
                 return errors == 0 ? 0 : 1;
             }
@@ -264,6 +263,7 @@ namespace Podgotvitelyat
                 Console.WriteLine("ГРЕШКА: " + e.Message);
                 return 2;
             }
+            finally { api.Logout(); }   // и при грешка, и при изход 3 и 4: сесията на сървъра не остава отворена
         }
     }
 }

@@ -31,6 +31,11 @@ namespace Podgotvitelyat.Tests
             Assert.Contains("план: 4 стъпки", r.Item2);
             Assert.Contains("/INSTANCENAME=MSSQLSERVER ", r.Item2);
             Assert.EndsWith("ПРОБАТА МИНА\n", r.Item2);
+            // A profile that is not in the bundle ends with 3, and the server session is still closed.
+            System.Environment.SetEnvironmentVariable("PREP_TEST_PROFILE", "Няма такъв");
+            try { Assert.Equal(3, Stand.Run("--selftest " + Stand.Email + " \"" + answers + "\"", "PREP_TEST_PW", Stand.Password).Item1); }
+            finally { System.Environment.SetEnvironmentVariable("PREP_TEST_PROFILE", null); }
+            Assert.EndsWith("POST /api/logout 200", Stand.Log("server/server.log").Trim());
         }
 
         [Fact]
