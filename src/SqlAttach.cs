@@ -373,7 +373,7 @@ FROM sys.databases WHERE name = @n", cn))
                     {
                         if (!r.Read()) throw new Exception("Базата „" + name + "“ не се вижда след закачането.");
                         string status = r.GetString(0);
-                        log("  закачена: „" + name + "“ — " + status + ", вътрешна версия " + r.GetInt32(1) + ", съвместимост "
+                        log("  закачена: „" + name + "“ — " + status + ", вътрешна версия " + (r.IsDBNull(1) ? "?" : r.GetInt32(1).ToString()) + ", съвместимост "
                             + r.GetByte(2) + (owner != null ? ", собственик " + owner : ""));
                         if (!string.Equals(status, "ONLINE", StringComparison.OrdinalIgnoreCase))
                             throw new Exception("Базата „" + name + "“ е закачена, но е в състояние " + status + ".");
