@@ -43,7 +43,7 @@ namespace Podgotvitelyat
         {
             foreach (var kv in when)
             {
-                string want = kv.Value is bool ? ((bool)kv.Value ? "true" : "false") : Convert.ToString(kv.Value);
+                string want = when.S_(kv.Key, "");
                 var list = a.Get(kv.Key) as IEnumerable<string>;
                 if (list != null ? !list.Contains(want) : a.Str(kv.Key) != want) return false;
             }
