@@ -56,12 +56,12 @@ namespace Podgotvitelyat
 
         static bool Install(Ctx ctx, PlanStep step)
         {
-            string key = Logic.Fill(step.Def.S_("file"), ctx.A, step.Def.S_("item"));
+            string key = Logic.Fill(step.Def.S("file"), ctx.A, step.Def.S("item"));
             var f = ctx.R.Body.D("files").D(key);
-            string url = f.S_("url");
+            string url = f.S("url");
             if (url == null) throw new Exception("файлът „" + key + "“ не е в пакета");
             string name = Uri.UnescapeDataString(new Uri(url).Segments.Last());
-            string args = Args(step.Def.S_("args"), ctx.A, false);
+            string args = Args(step.Def.S("args"), ctx.A, false);
             if (ctx.DryRun)
             {
                 // Пробата само проверява линка — нищо не се тегли и не се пуска.
@@ -70,7 +70,7 @@ namespace Podgotvitelyat
                 req.Timeout = 30000;
                 try { using (req.GetResponse()) { } }
                 catch (WebException ex) { throw new Exception("линкът на „" + key + "“ не отговаря: " + ex.Message); }
-                ctx.Log("  [проба] " + name + " " + Args(step.Def.S_("args"), ctx.A, true));
+                ctx.Log("  [проба] " + name + " " + Args(step.Def.S("args"), ctx.A, true));
                 return false;
             }
             string dir = Path.Combine(Path.GetTempPath(), "Podgotvitelyat");
@@ -82,12 +82,12 @@ namespace Podgotvitelyat
             string hash;
             using (var sha = SHA256.Create()) using (var s = File.OpenRead(path))
                 hash = BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "");
-            if (!string.Equals(hash, f.S_("sha256"), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(hash, f.S("sha256"), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(path);
                 throw new Exception("контролната сума на " + name + " не съвпада — файлът не се пуска");
             }
-            ctx.Log("  " + name + " " + Args(step.Def.S_("args"), ctx.A, true));
+            ctx.Log("  " + name + " " + Args(step.Def.S("args"), ctx.A, true));
             int code;
             using (var p = Process.Start(new ProcessStartInfo(path, args) { UseShellExecute = false }))
             {
@@ -103,7 +103,7 @@ namespace Podgotvitelyat
 
         static bool Ps(Ctx ctx, PlanStep step)
         {
-            string name = step.Def.S_("script");
+            string name = step.Def.S("script");
             string text;
             if (!Scripts().TryGetValue(name ?? "", out text)) throw new Exception("няма вграден скрипт „" + name + "“");
             if (ctx.DryRun) { ctx.Log("  [проба] скрипт „" + name + "“"); return false; }

@@ -31,7 +31,7 @@ namespace Podgotvitelyat
         /// <summary>Паролите и локалните въпроси не излизат от машината.</summary>
         public static bool IsSecret(Dictionary<string, object> question)
         {
-            return question.B("local_only") || question.S_("type") == "password";
+            return question.B("local_only") || question.S("type") == "password";
         }
 
         /// <summary>A JSON array becomes List&lt;string&gt;, the form the planner reads; the rest stays.</summary>

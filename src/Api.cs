@@ -22,7 +22,7 @@ namespace Podgotvitelyat
         public void Login(string email, string password)
         {
             var r = Call("POST", "/api/login", new Dictionary<string, object> { { "email", email }, { "password", password } }, null);
-            _token = r.S_("token");
+            _token = r.S("token");
             User = r.D("user");
         }
 
@@ -37,19 +37,19 @@ namespace Podgotvitelyat
         public Dictionary<string, object> GetBundle()
         {
             var r = Call("GET", "/api/bundle", null, _token);
-            var body = VerifyBundle(r.S_("key_id"), r.S_("payload"), r.S_("sig"));
-            LastKeyId = r.S_("key_id"); LastPayload = r.S_("payload"); LastSig = r.S_("sig");
+            var body = VerifyBundle(r.S("key_id"), r.S("payload"), r.S("sig"));
+            LastKeyId = r.S("key_id"); LastPayload = r.S("payload"); LastSig = r.S("sig");
             return body;
         }
 
         public static string Register(string email, string name, string note)
         {
-            return Call("POST", "/api/register", new Dictionary<string, object> { { "email", email }, { "name", name }, { "note", note } }, null).S_("message");
+            return Call("POST", "/api/register", new Dictionary<string, object> { { "email", email }, { "name", name }, { "note", note } }, null).S("message");
         }
 
         public string ChangePassword(string old, string nw)
         {
-            return Call("POST", "/api/password", new Dictionary<string, object> { { "old", old }, { "new", nw } }, _token).S_("message");
+            return Call("POST", "/api/password", new Dictionary<string, object> { { "old", old }, { "new", nw } }, _token).S("message");
         }
 
         public long InstallStart(string machine, string client, Dictionary<string, object> answers)
@@ -111,7 +111,7 @@ namespace Podgotvitelyat
                 string text;
                 using (resp) text = Read(resp);
                 string err = null;
-                try { err = J.D(J.Parse(text)).S_("error"); } catch (Exception) { }
+                try { err = J.D(J.Parse(text)).S("error"); } catch (Exception) { }
                 throw new Exception(err ?? "Сървърът върна " + (int)resp.StatusCode + " " + resp.StatusDescription);
             }
         }

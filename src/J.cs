@@ -30,7 +30,7 @@ namespace Podgotvitelyat
         }
 
         /// <summary>A value as text; bools as "true"/"false", numbers in the invariant culture.</summary>
-        public static string S_(this Dictionary<string, object> d, string key, string def = null)
+        public static string S(this Dictionary<string, object> d, string key, string def = null)
         {
             object v;
             if (d == null || !d.TryGetValue(key, out v) || v == null) return def;

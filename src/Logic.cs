@@ -21,7 +21,7 @@ namespace Podgotvitelyat
             foreach (var s in recipe.Steps)
             {
                 if (!When(s.D("when"), a)) continue;
-                string each = s.S_("each");
+                string each = s.S("each");
                 // "each" прави по една стъпка за всеки избран елемент на списъка
                 var items = each == null ? new string[] { null }
                     : (a.Str(each) ?? "").Split(',').Where(x => x.Trim().Length > 0).ToArray();
@@ -29,7 +29,7 @@ namespace Podgotvitelyat
                 {
                     var def = new Dictionary<string, object>(s);
                     if (item != null) def["item"] = item;
-                    plan.Add(new PlanStep { Title = Fill(s.S_("title"), a, item), Do = s.S_("do"), Def = def });
+                    plan.Add(new PlanStep { Title = Fill(s.S("title"), a, item), Do = s.S("do"), Def = def });
                 }
             }
             return plan;
@@ -43,7 +43,7 @@ namespace Podgotvitelyat
         {
             foreach (var kv in when)
             {
-                string want = when.S_(kv.Key, "");
+                string want = when.S(kv.Key, "");
                 var list = a.Get(kv.Key) as IEnumerable<string>;
                 if (list != null ? !list.Contains(want) : a.Str(kv.Key) != want) return false;
             }

@@ -147,7 +147,7 @@ namespace Podgotvitelyat
         }
 
         string Who()
-        { return J.S_(_api.User, "name", null) + " · " + J.S_(_api.User, "email", null) + "   ·   машина " + Environment.MachineName + "   ·   рецепта v" + J.S_(_recipe.Body, "v", null); }
+        { return J.S(_api.User, "name", null) + " · " + J.S(_api.User, "email", null) + "   ·   машина " + Environment.MachineName + "   ·   рецепта v" + J.S(_recipe.Body, "v", null); }
 
         // ---------------------------------------------------------------- вход
 
@@ -306,7 +306,7 @@ namespace Podgotvitelyat
                 bar.Controls.Add(new Label { Text = "Профил:", AutoSize = true, Font = Theme.Label, ForeColor = Theme.Text, Margin = new Padding(0, 6, 8, 0) });
                 var pick = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 360, Font = Theme.Base };
                 pick.Items.Add("(без профил)");
-                foreach (var pf in _recipe.Profiles) pick.Items.Add(J.S_(pf, "name", null));
+                foreach (var pf in _recipe.Profiles) pick.Items.Add(J.S(pf, "name", null));
                 // Index 0 is "(no profile)", so profile k shows at item k+1; for example the
                 // second profile (index 1) is item 2.
                 pick.SelectedIndex = _profile == null ? 0 : _recipe.Profiles.IndexOf(_profile) + 1;
@@ -332,7 +332,7 @@ namespace Podgotvitelyat
                 if (err != null) { MessageBox.Show(this, err, "Подготвителят", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 // The profile name travels with the answers so it is logged and sent to the server
                 // with them.
-                if (_profile != null) ans.Values["profile"] = J.S_(_profile, "name", null);
+                if (_profile != null) ans.Values["profile"] = J.S(_profile, "name", null);
                 _answers = ans;
                 _plan = Logic.Plan(_recipe, _answers);
                 ShowPlan();
@@ -490,7 +490,7 @@ namespace Podgotvitelyat
                     ctx.Log("[" + num + "/" + _plan.Count + "] " + st.Title);
                     Ui(delegate { status.Text = "[" + num + "/" + _plan.Count + "]  " + st.Title; bar.Value = num - 1; });
                     // ако Windows чака рестарт ПРЕДИ стъпка, която го иска — първо рестарт
-                    if (J.S_(st.Def, "restart_before", null) == "if_pending")
+                    if (J.S(st.Def, "restart_before", null) == "if_pending")
                     {
                         var pend = RunState.PendingReboot();
                         if (pend != null)
@@ -521,7 +521,7 @@ namespace Podgotvitelyat
                     // one step behind.
                     push();
                     // стъпката е поискала рестарт и не е последна — рестарт преди следващата
-                    if (!dryRun && ctx.StepRestart && J.S_(st.Def, "restart_after", null) == "if_needed" && i + 1 < _plan.Count && Count(restarts, "a:" + i) == 0)
+                    if (!dryRun && ctx.StepRestart && J.S(st.Def, "restart_after", null) == "if_needed" && i + 1 < _plan.Count && Count(restarts, "a:" + i) == 0)
                     { restartAt = i + 1; rkey = "a:" + i; why = "„" + st.Title + "“ иска рестарт, преди да продължа"; break; }
                 }
                 // RestartMidway returns true only when state was saved and the resume task
@@ -571,7 +571,7 @@ namespace Podgotvitelyat
             {
                 var state = new RunState
                 {
-                    Email = J.S_(_api.User, "email", null), Sid = RunState.CurrentSid(), User = user, Machine = Environment.MachineName,
+                    Email = J.S(_api.User, "email", null), Sid = RunState.CurrentSid(), User = user, Machine = Environment.MachineName,
                     Created = resumed == null ? DateTime.Now.ToString("dd.MM.yyyy HH:mm") : resumed.Created,
                     KeyId = _bundleKeyId, Payload = _bundlePayload, Sig = _bundleSig,
                     Next = next, Total = _plan.Count, InstallId = id,

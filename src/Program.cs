@@ -184,14 +184,14 @@ namespace Podgotvitelyat
                 // command line; the email is the second argument.
                 api.Login(args[1], Environment.GetEnvironmentVariable("PREP_TEST_PW"));
                 Recipe recipe = new Recipe(api.GetBundle());
-                Console.WriteLine("пакет: подписът е валиден; рецепта v" + recipe.Body.S_("v") +
+                Console.WriteLine("пакет: подписът е валиден; рецепта v" + recipe.Body.S("v") +
                     ", въпроси " + recipe.Questions.Count + ", стъпки " + recipe.Steps.Count +
                     ", профили " + recipe.Profiles.Count);
 
                 string pn = Environment.GetEnvironmentVariable("PREP_TEST_PROFILE");
                 if (!string.IsNullOrEmpty(pn))
                 {
-                    var prof = recipe.Profiles.FirstOrDefault(p => p.S_("name") == pn);
+                    var prof = recipe.Profiles.FirstOrDefault(p => p.S("name") == pn);
                     if (prof == null) { Console.WriteLine("ГРЕШКА: профилът „" + pn + "“ не е в пакета"); return 3; }
                     Answers pa = new QuestionsView(recipe, prof).Collect();
                     int bad = 0;
@@ -225,14 +225,14 @@ namespace Podgotvitelyat
                 }
                 // Локалните въпроси и паролите се пазят като тайни.
                 foreach (var q in recipe.Questions)
-                    if (q.B("local_only") || q.S_("type") == "password") a.Secret.Add(q.S_("id"));
+                    if (q.B("local_only") || q.S("type") == "password") a.Secret.Add(q.S("id"));
                 // A chosen option's "sets" fill only answers not already given, so values in the
                 // file take precedence.
                 foreach (var q in recipe.Questions)
                 {
-                    string v = a.Str(q.S_("id"));
-                    if (q.S_("type") != "choice" || v == null) continue;
-                    foreach (var o in q.A("options").Select(J.D).FirstOrDefault(o => o.S_("value") == v).D("sets"))
+                    string v = a.Str(q.S("id"));
+                    if (q.S("type") != "choice" || v == null) continue;
+                    foreach (var o in q.A("options").Select(J.D).FirstOrDefault(o => o.S("value") == v).D("sets"))
                         if (!a.Values.ContainsKey(o.Key)) a.Values[o.Key] = Convert.ToString(o.Value);
                 }
 
@@ -245,10 +245,10 @@ namespace Podgotvitelyat
                 foreach (var s in steps)
                 {
                     Console.WriteLine("[" + (++n) + "/" + steps.Count + "] " + s.Title + "  (" + s.Do + ")");
-                    if (s.Def.S_("restart_before") == "if_pending")
+                    if (s.Def.S("restart_before") == "if_pending")
                         Console.WriteLine("  [проба] чака ли Windows рестарт: " + (RunState.PendingReboot() ?? "не") +
                             " — ако да, тук рестарт и продължение");
-                    if (s.Def.S_("restart_after") == "if_needed")
+                    if (s.Def.S("restart_after") == "if_needed")
                         Console.WriteLine("  [проба] ако стъпката поиска рестарт — рестарт тук и продължение");
                     // Errors are counted per step so one failing step does not stop the rest of
                     // the plan.

@@ -29,16 +29,16 @@ namespace Podgotvitelyat
             AutoScroll = true;
             Padding = new Padding(18, 16, 18, 8);
             BackColor = Theme.Back;
-            var card = new CardPanel(profile != null ? "Профил: " + profile.S_("name") : "Отговори");
+            var card = new CardPanel(profile != null ? "Профил: " + profile.S("name") : "Отговори");
             var given = profile.D("answers");
             var locked = new HashSet<string>(profile.A("locked").Select(Convert.ToString));
             foreach (var q in recipe.Questions)
             {
-                string id = q.S_("id"), type = q.S_("type", "text");
+                string id = q.S("id"), type = q.S("type", "text");
                 object v;
                 if (!given.TryGetValue(id, out v)) v = q.ContainsKey("default") ? q["default"] : null;
                 var row = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0, 4, 0, 4) };
-                string label = q.S_("label", id) + (q.B("required") ? " *" : "");
+                string label = q.S("label", id) + (q.B("required") ? " *" : "");
                 Control input;
                 var options = q.A("options").Select(J.D).ToList();
                 if (type == "check")
@@ -46,15 +46,15 @@ namespace Podgotvitelyat
                 else if (type == "choice")
                 {
                     var c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 360 };
-                    foreach (var o in options) c.Items.Add(o.S_("label", o.S_("value")));
-                    c.SelectedIndex = options.FindIndex(o => o.S_("value") == Convert.ToString(v));
+                    foreach (var o in options) c.Items.Add(o.S("label", o.S("value")));
+                    c.SelectedIndex = options.FindIndex(o => o.S("value") == Convert.ToString(v));
                     input = c;
                 }
                 else if (type == "multi")
                 {
                     var l = new CheckedListBox { Width = 360, Height = Math.Min(8, Math.Max(2, options.Count)) * 22 + 6, CheckOnClick = true };
                     var chosen = (v as object[] ?? new object[0]).Select(Convert.ToString).ToList();
-                    foreach (var o in options) l.Items.Add(o.S_("label", o.S_("value")), chosen.Contains(o.S_("value")));
+                    foreach (var o in options) l.Items.Add(o.S("label", o.S("value")), chosen.Contains(o.S("value")));
                     input = l;
                 }
                 else if (type == "password") input = new SecretBox { Width = 360, Secret = Convert.ToString(v) };
@@ -84,8 +84,8 @@ namespace Podgotvitelyat
             Control input = f.Input;
             var options = f.Options;
             if (input is CheckBox) return ((CheckBox)input).Checked;
-            if (input is ComboBox) { int i = ((ComboBox)input).SelectedIndex; return i < 0 ? null : options[i].S_("value"); }
-            if (input is CheckedListBox) return ((CheckedListBox)input).CheckedIndices.Cast<int>().Select(i => options[i].S_("value")).ToList();
+            if (input is ComboBox) { int i = ((ComboBox)input).SelectedIndex; return i < 0 ? null : options[i].S("value"); }
+            if (input is CheckedListBox) return ((CheckedListBox)input).CheckedIndices.Cast<int>().Select(i => options[i].S("value")).ToList();
             string s = input is SecretBox ? ((SecretBox)input).Secret : input.Text.Trim();
             return s.Length == 0 ? null : s;
         }
@@ -101,7 +101,7 @@ namespace Podgotvitelyat
             _hidden.Clear();
             foreach (var f in _fields)
             {
-                string id = f.Q.S_("id");
+                string id = f.Q.S("id");
                 bool on = Logic.When(f.Q.D("when"), a);
                 f.Row.Visible = on;
                 if (!on) { _hidden.Add(id); continue; }
@@ -109,10 +109,10 @@ namespace Podgotvitelyat
                 if (v != null) a.Values[id] = v;
                 if (Answers.IsSecret(f.Q)) a.Secret.Add(id);
             }
-            foreach (var f in _fields.Where(f => !_hidden.Contains(f.Q.S_("id")) && f.Input is ComboBox && ((ComboBox)f.Input).SelectedIndex >= 0))
+            foreach (var f in _fields.Where(f => !_hidden.Contains(f.Q.S("id")) && f.Input is ComboBox && ((ComboBox)f.Input).SelectedIndex >= 0))
                 foreach (var kv in f.Options[((ComboBox)f.Input).SelectedIndex].D("sets"))
                     if (!a.Values.ContainsKey(kv.Key)) a.Values[kv.Key] = Answers.Plain(kv.Value);
-            var ids = new HashSet<string>(_recipe.Questions.Select(q => q.S_("id")));
+            var ids = new HashSet<string>(_recipe.Questions.Select(q => q.S("id")));
             foreach (var kv in _profile.D("answers").Where(kv => !ids.Contains(kv.Key)))
                 a.Values[kv.Key] = Answers.Plain(kv.Value);
             return a;
@@ -128,9 +128,9 @@ namespace Podgotvitelyat
             foreach (var f in _fields)
             {
                 var q = f.Q;
-                string id = q.S_("id");
+                string id = q.S("id");
                 if (_hidden.Contains(id) || !string.IsNullOrEmpty(a.Str(id))) continue;
-                if (q.S_("type") == "password" && q.ContainsKey("generate"))
+                if (q.S("type") == "password" && q.ContainsKey("generate"))
                 {
                     string pw = Passwords.Generate(Convert.ToInt32(q["generate"]));
                     ((SecretBox)f.Input).Secret = pw;
@@ -138,7 +138,7 @@ namespace Podgotvitelyat
                     Passwords.Show(FindForm(), pw);
                     return "";
                 }
-                if (q.B("required")) return "Попълни „" + q.S_("label", id) + "“.";
+                if (q.B("required")) return "Попълни „" + q.S("label", id) + "“.";
             }
             return null;
         }

@@ -61,7 +61,7 @@ namespace Podgotvitelyat
                 a.Secret.Add(kv.Key);
             }
             foreach (var q in questions)
-                if (Answers.IsSecret(q)) a.Secret.Add(q.S_("id"));
+                if (Answers.IsSecret(q)) a.Secret.Add(q.S("id"));
             return a;
         }
 
@@ -91,13 +91,13 @@ namespace Podgotvitelyat
         {
             if (!File.Exists(path)) return null;
             var d = J.D(J.Parse(File.ReadAllText(path, Encoding.UTF8)));
-            if (d.S_("schema") != Schema) return null;
+            if (d.S("schema") != Schema) return null;
             return new RunState
             {
-                Email = d.S_("email"), Sid = d.S_("sid"), User = d.S_("user"), Machine = d.S_("machine"),
-                Created = d.S_("created"), KeyId = d.S_("key_id"), Payload = d.S_("payload"), Sig = d.S_("sig"),
+                Email = d.S("email"), Sid = d.S("sid"), User = d.S("user"), Machine = d.S("machine"),
+                Created = d.S("created"), KeyId = d.S("key_id"), Payload = d.S("payload"), Sig = d.S("sig"),
                 Next = Convert.ToInt32(d["next"]), Total = Convert.ToInt32(d["total"]), InstallId = Convert.ToInt64(d["install_id"]),
-                NeedsRestart = d.B("needs_restart"), Result = d.S_("result"), Reason = d.S_("reason"), LogText = d.S_("log", ""),
+                NeedsRestart = d.B("needs_restart"), Result = d.S("result"), Reason = d.S("reason"), LogText = d.S("log", ""),
                 Restarts = d.D("restarts").ToDictionary(kv => kv.Key, kv => Convert.ToInt32(kv.Value)),
                 _answers = d.D("answers"), _secrets = d.D("secrets"),
             };

@@ -14,10 +14,10 @@ namespace Podgotvitelyat.Tests
             var api = new Api();
             api.Login(Stand.Email, Stand.Password);
             var r = new Recipe(api.GetBundle());
-            Assert.Equal("Иван Техников", J.S_(api.User, "name"));
-            Assert.Equal("2026.12", r.Body.S_("v"));
+            Assert.Equal("Иван Техников", J.S(api.User, "name"));
+            Assert.Equal("2026.12", r.Body.S("v"));
             Assert.NotEmpty(r.Questions);
-            Assert.Equal(r.Body.S_("v"), Api.VerifyBundle(api.LastKeyId, api.LastPayload, api.LastSig).S_("v"));
+            Assert.Equal(r.Body.S("v"), Api.VerifyBundle(api.LastKeyId, api.LastPayload, api.LastSig).S("v"));
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Podgotvitelyat.Tests
     {
         readonly Recipe _r = Stand.Recipe();
 
-        Dictionary<string, object> Profile(string start) { return _r.Profiles.First(p => p.S_("name").StartsWith(start)); }
+        Dictionary<string, object> Profile(string start) { return _r.Profiles.First(p => p.S("name").StartsWith(start)); }
 
         [Fact]
         public void ProfileFillsLocksSetsAndHides()
@@ -63,7 +63,7 @@ namespace Podgotvitelyat.Tests
             var plan = Logic.Plan(_r, a);
             Assert.Equal(new[] { "Windows: захранване и .NET 3.5", "SQL Server 2022 Express", "SQL Server: мрежа и защитна стена",
                 "Микроинвест WarehousePro 3.07.075", "Микроинвест DeltaPro" }, plan.Select(p => p.Title));
-            Assert.Equal("DeltaPro", plan[4].Def.S_("item"));
+            Assert.Equal("DeltaPro", plan[4].Def.S("item"));
 
             a.Values["sql.server"] = false;
             a.Values["smetaloto"] = true;
