@@ -325,8 +325,8 @@ namespace Podgotvitelyat
             next.Click += delegate
             {
                 var ans = _questions.Collect();
-                var err = _questions.Validate2(ans);
-                // An empty string from Validate2 means stay on the page without a message; null
+                var err = _questions.Validate(ans);
+                // An empty string from Validate means stay on the page without a message; null
                 // means the answers are valid.
                 if (err == "") return;
                 if (err != null) { MessageBox.Show(this, err, "Подготвителят", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }

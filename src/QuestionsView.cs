@@ -123,7 +123,7 @@ namespace Podgotvitelyat
         /// question with "generate" gets a generated password, shown once, and "" keeps the page
         /// without a message.
         /// </summary>
-        public string Validate2(Answers a)
+        public string Validate(Answers a)
         {
             foreach (var f in _fields)
             {

@@ -34,7 +34,7 @@ namespace Podgotvitelyat.Tests
         public void EmptyRequiredIsRefusedAndThePasswordGeneratedOnce()
         {
             var v = new QuestionsView(_r, Profile("Магазин"));
-            Assert.Contains("Клиент", v.Validate2(v.Collect()));
+            Assert.Contains("Клиент", v.Validate(v.Collect()));
 
             Stand.Find<TextBox>(v, t => !(t is SecretBox)).Text = "Проба ЕООД";
             var shown = new List<string>();
@@ -46,11 +46,11 @@ namespace Podgotvitelyat.Tests
             };
             timer.Start();
             var a = v.Collect();
-            Assert.Equal("", v.Validate2(a));
+            Assert.Equal("", v.Validate(a));
             timer.Stop();
             Assert.Equal(16, a.Str("sql.password").Length);
             Assert.Equal(new[] { a.Str("sql.password") }, shown);
-            Assert.Null(v.Validate2(v.Collect()));
+            Assert.Null(v.Validate(v.Collect()));
             Assert.Equal(a.Str("sql.password"), v.Collect().Str("sql.password"));
         }
 
