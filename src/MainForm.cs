@@ -46,7 +46,7 @@ namespace Podgotvitelyat
             MinimumSize = new Size(760, 600);
             StartPosition = FormStartPosition.CenterScreen;
 
-            // хедър и подножие са на място — пагевете сменят само съдържанието между тях
+            // хедър и подножие са на място — страниците сменят само съдържанието между тях
             var rule = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Theme.Border };
             Controls.Add(_page);
             Controls.Add(rule);
@@ -358,7 +358,7 @@ namespace Podgotvitelyat
                     Text = (++n).ToString(), AutoSize = false, Size = new Size(30, 24), TextAlign = ContentAlignment.MiddleCenter,
                     Font = Theme.Label, ForeColor = Color.White, BackColor = Theme.Accent, Margin = new Padding(0, 0, 10, 0)
                 });
-                row.Controls.Add(new Label { Text = (p.Title), AutoSize = true, Font = Theme.Base, ForeColor = Theme.Text, Margin = new Padding(0, 3, 0, 0) });
+                row.Controls.Add(new Label { Text = p.Title, AutoSize = true, Font = Theme.Base, ForeColor = Theme.Text, Margin = new Padding(0, 3, 0, 0) });
                 card.Controls.Add(row);
             }
             flow.Controls.Add(card);
@@ -452,12 +452,12 @@ namespace Podgotvitelyat
                     // An id of 0 means the server-side log never started (InstallStart failed or
                     // threw), so nothing is sent for the whole run.
                     if (id == 0) return;
-                    string by;
+                    string logText;
                     // Snapshot under the same lock that LogSink appends under, so a line being
                     // written on another thread is never half copied.
-                    lock (sb) by = sb.ToString();
-                    if (by.Length <= sent) return;
-                    try { _api.InstallLog(id, by.Substring(sent), null); sent = by.Length; } catch (Exception) { }
+                    lock (sb) logText = sb.ToString();
+                    if (logText.Length <= sent) return;
+                    try { _api.InstallLog(id, logText.Substring(sent), null); sent = logText.Length; } catch (Exception) { }
                 };
                 // A resumed run keeps the result it had before the restart, so a step that failed
                 // earlier still ends as "failed" rather than being reset to "ok".
