@@ -303,12 +303,10 @@ namespace Podgotvitelyat
           {
             bad++;
             _log("  ✗ " + d.MdfName + ": " + ex.Message);
-            // A local copy is captured for the posted delegate, so the row is found by its object
-            // and not by a position that could change.
-            var dd = d;
+            // The row is found by its object and not by a position that could change.
             BeginInvoke((Action)(delegate
             {
-              var ix = _list.IndexOf(dd);
+              var ix = _list.IndexOf(d);
               if (ix >= 0 && ix < _grid.Rows.Count)
               {
                 _grid.Rows[ix].Cells["state"].Value = "не стана — " + ex.Message;
