@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Podgotvitelyat.Tests
 {
-    /// <summary>Login, the signed bundle, registration, password change and the install log (jobs 2, 3, 4, 7).</summary>
+    /// <summary>Login, the signed bundle, registration, password change and the install log.</summary>
     public class ApiTests
     {
         [Fact]

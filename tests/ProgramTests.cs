@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Podgotvitelyat.Tests
 {
-    /// <summary>The window's first page and the console switches, as the program runs them (jobs 1, 10–15).</summary>
+    /// <summary>The window's first page and the console switches, as the program runs them.</summary>
     public class ProgramTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Podgotvitelyat.Tests
 {
-    /// <summary>The questions page and the plan (jobs 5, 6).</summary>
+    /// <summary>The questions page and the plan.</summary>
     public class QuestionsTests
     {
         readonly Recipe _r = Stand.Recipe();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Podgotvitelyat.Tests
 {
-    /// <summary>Restart midway and resume: the saved state and the logon task (job 8).</summary>
+    /// <summary>Restart midway and resume: the saved state and the logon task.</summary>
     public class RestartTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Podgotvitelyat.Tests
 {
-    /// <summary>Running the plan's steps: install and ps, for real and as a dry run (job 7).</summary>
+    /// <summary>Running the plan's steps: install and ps, for real and as a dry run.</summary>
     public class RunTests
     {
         readonly Recipe _r = Stand.Recipe();

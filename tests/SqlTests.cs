@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Podgotvitelyat.Tests
 {
-    /// <summary>Attaching databases: the dialog and the refusals (job 9).</summary>
+    /// <summary>Attaching databases: the dialog and the refusals.</summary>
     public class SqlTests
     {
         [Fact]
