@@ -65,7 +65,7 @@ namespace Podgotvitelyat
             if (ctx.DryRun)
             {
                 // Пробата само проверява линка — нищо не се тегли и не се пуска.
-                var req = (HttpWebRequest)WebRequest.Create(url);
+                var req = WebRequest.Create(url);
                 req.Method = "HEAD";
                 req.Timeout = 30000;
                 try { using (req.GetResponse()) { } }
