@@ -219,13 +219,10 @@ namespace Podgotvitelyat
                 // The third argument is a JSON file of answers; arrays become string lists so they
                 // match the form the planner reads.
                 foreach (var kv in J.D(J.Parse(System.IO.File.ReadAllText(args[2]))))
-                {
-                    object[] arr = kv.Value as object[];
-                    a.Values[kv.Key] = arr != null ? (object)arr.Select(Convert.ToString).ToList() : kv.Value;
-                }
+                    a.Values[kv.Key] = Answers.Plain(kv.Value);
                 // Локалните въпроси и паролите се пазят като тайни.
                 foreach (var q in recipe.Questions)
-                    if (q.B("local_only") || q.S("type") == "password") a.Secret.Add(q.S("id"));
+                    if (Answers.IsSecret(q)) a.Secret.Add(q.S("id"));
                 // A chosen option's "sets" fill only answers not already given, so values in the
                 // file take precedence.
                 foreach (var q in recipe.Questions)
