@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Podgotvitelyat
@@ -21,11 +20,9 @@ namespace Podgotvitelyat
         public string Str(string id)
         {
             object v = Get(id);
-            if (v == null) return null;
-            if (v is bool) return (bool)v ? "true" : "false";
             if (v is IEnumerable<string> && !(v is string)) return string.Join(",", (IEnumerable<string>)v);
             if (v is object[]) return string.Join(",", ((object[])v).Select(Convert.ToString));
-            return Convert.ToString(v, CultureInfo.InvariantCulture);
+            return Values.S(id);
         }
 
         /// <summary>Паролите и локалните въпроси не излизат от машината.</summary>
