@@ -53,12 +53,9 @@ namespace Podgotvitelyat
         /// <summary>Закрепената версия от mi.versions; null — най-новата.</summary>
         public static string VersionFor(Answers a, string product)
         {
-            object v = null;
-            var ds = a.Get("mi.versions") as Dictionary<string, string>;
-            var dobj = a.Get("mi.versions") as Dictionary<string, object>;
-            if (ds != null && ds.ContainsKey(product)) v = ds[product];
-            else if (dobj != null && dobj.ContainsKey(product)) v = dobj[product];
-            string s = Convert.ToString(v);
+            // Dictionary<string, string> след рестарта, Dictionary<string, object> от профила.
+            var versions = a.Get("mi.versions") as System.Collections.IDictionary;
+            string s = versions != null && versions.Contains(product) ? Convert.ToString(versions[product]) : null;
             return string.IsNullOrEmpty(s) ? null : s;
         }
 
