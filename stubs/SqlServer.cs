@@ -27,7 +27,7 @@ static class SqlServer
 
     sealed class Db { public string Name, Mdf, Ldf, Owner; public int Id, Version, Compat; }
     sealed class SqlError : Exception { public readonly int Number; public SqlError(int n, string m) : base(m) { Number = n; } }
-    sealed class Result { public string[] Names; public byte[] Types; public List<object[]> Rows = new List<object[]>(); public long Count; }
+    sealed class Result { public string[] Names; public byte[] Types; public List<object[]> Rows = new List<object[]>(); }
 
     static void Main(string[] args)
     {
@@ -171,7 +171,6 @@ static class SqlServer
     {
         var r = new Result { Names = names, Types = types };
         r.Rows.AddRange(rows);
-        r.Count = rows.Length;
         return r;
     }
 
@@ -318,8 +317,8 @@ static class SqlServer
             }
         }
         ushort count = (ushort)(r.Names != null ? 0x10 : 0);
-        if (!rpc) { Done(w, 0xFD, count, r.Count); return; }
-        Done(w, 0xFF, (ushort)(count | 1), r.Count);
+        if (!rpc) { Done(w, 0xFD, count, r.Rows.Count); return; }
+        Done(w, 0xFF, (ushort)(count | 1), r.Rows.Count);
         w.Write((byte)0x79); w.Write(0);
         Done(w, 0xFE, 0, 0);
     }
